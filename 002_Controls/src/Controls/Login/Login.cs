@@ -1321,6 +1321,10 @@ namespace milaVan.CoreControls
 								Cfg[i].Enabled = reader2.GetBoolean(j);
 								break;
 
+							case "CustomGraphics":
+								Cfg[i].CustomGraphics = reader2.GetBoolean(j);
+								break;
+
 							case "MouseOutBtn":
 								Cfg[i].MouseOutImage = reader2.GetString(j);
 								break;
