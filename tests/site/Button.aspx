@@ -1,0 +1,16 @@
+<%@ Page Language="C#" %>
+<%@ Register TagPrefix="mv" Namespace="milaVan.CoreControls" Assembly="milaVan.CoreControls" %>
+<script runat="server">
+	void Pushed(object sender, CommandEventArgs e)
+	{
+		Result.Text = "command=" + e.CommandName;
+	}
+</script>
+<html>
+<body>
+	<form runat="server">
+		<mv:PushButton id="Push1" runat="server" Text="Press me" CommandName="pressed" AlternateText="A tip" BackColor="Navy" OnCommand="Pushed" />
+		<asp:Label id="Result" runat="server" />
+	</form>
+</body>
+</html>
