@@ -157,6 +157,7 @@ namespace milaVan.Tests
 		public void PushButtonRaisesCommandWithItsCommandName()
 		{
 			string page = browser.Get("Button.aspx").Body;
+			Assert.Matches("value=\"Press me\" title=\"A tip\" style=\"background-color:Navy;.*width:[1-9][0-9]*px", page);
 			browser.Post("Button.aspx", browser.Button("Push1"), "Press me");
 			Assert.Contains("command=pressed", browser.Body);
 		}
