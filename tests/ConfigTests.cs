@@ -1,4 +1,3 @@
-using System.Runtime.Serialization;
 using milaVan.Configuration;
 using Xunit;
 
@@ -21,15 +20,12 @@ namespace milaVan.Tests
 			Assert.Matches("License file .*milaVan.lic does not exist.", page);
 		}
 
-		// Behind the licence check: a Config made without its constructor, with what Init would have set
 		[Fact]
 		public void GetConfigItemReadsTheLoginTableAndDecrypts()
 		{
 			servers.Create("cfgread");
 			servers.Sql("cfgread", "insert into Login values (@p0, @p1), (@p2, @p3)", "MemberDb", "plain", "LogDb", Servers.Protect("secret"));
-			Config c = (Config)FormatterServices.GetUninitializedObject(typeof(Config));
-			c.CfgDbType = "SQLCLIENT";
-			c.CfgDbString = servers.Db("cfgread");
+			Config c = servers.Config("cfgread");
 
 			Assert.Equal("plain", c.GetConfigItem("memberdb"));
 			Assert.Equal("secret", c.GetConfigItem("LogDb", true));

@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Runtime.Serialization;
 using milaVan.Configuration;
 using milaVan.CoreControls;
 using Xunit;
@@ -168,7 +167,7 @@ namespace milaVan.Tests
 		{
 			servers.Create("encrypted");
 			servers.Sql("encrypted", "insert into Members values (7, 'carol', @p0, 'User')", Servers.Protect("pw"));
-			Config c = (Config)FormatterServices.GetUninitializedObject(typeof(Config));
+			Config c = servers.Config("encrypted");
 			c.EncryptPassword = true;
 			Login login = new Login();
 			typeof(Login).GetField("cc", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(login, c);

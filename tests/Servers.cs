@@ -5,9 +5,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using milaVan.Configuration;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -63,6 +65,15 @@ namespace milaVan.Tests
 				for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i]);
 				return cmd.ExecuteScalar();
 			}
+		}
+
+		// Behind the licence check: a Config made without its constructor, with what Init would have set
+		public Config Config(string db)
+		{
+			Config c = (Config)FormatterServices.GetUninitializedObject(typeof(Config));
+			c.CfgDbType = "SQLCLIENT";
+			c.CfgDbString = Db(db);
+			return c;
 		}
 
 		public static string Protect(string s)
