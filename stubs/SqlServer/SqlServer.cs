@@ -178,8 +178,7 @@ namespace milaVan.Stubs
 					r.ReadByte();
 					int len = r.ReadByte();
 					if (len == 0) return null;
-					long v = 0;
-					for (int i = 0; i < len; i++) v |= (long)r.ReadByte() << (8 * i);
+					long v = len == 1 ? r.ReadByte() : len == 2 ? r.ReadInt16() : len == 4 ? r.ReadInt32() : r.ReadInt64();
 					return type == 0x68 ? (object)(v != 0) : v;
 				case 0xE7:
 				case 0xA7:
