@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text.RegularExpressions;
 using milaVan.Configuration;
 using milaVan.CoreControls;
 using Xunit;
@@ -35,12 +36,13 @@ namespace milaVan.Tests
 
 			string modules = "insert into Modules values (@p0, @p1, @p2, @p3, 'out.png', 'over.png', @p0, @p4, @p5, @p6, @p7)";
 			s.Sql("cfg", modules, "SignIn", "login", 1, 0, "Default.aspx?in", "Out", "", 2);
-			s.Sql("cfg", modules, "Register", "register", 1, 0, "Register.aspx", "Out", "", 1);
+			s.Sql("cfg", modules, "Register", "Register", 1, 0, "Register.aspx", "Out", "", 1);
 			s.Sql("cfg", modules, "Help", "help", 0, 0, "Help.aspx", "Out", "", 3);
 			s.Sql("cfg", modules, "Picture", "picture", 1, 1, "Picture.aspx", "Out", "", 4);
 			s.Sql("cfg", modules, "SignOut", "logout", 1, 0, "Default.aspx?out", "In", "User", 1);
 			s.Sql("cfg", modules, "Reports", "reports", 1, 0, "Reports.aspx", "In", "User", 2);
 			s.Sql("cfg", modules, "Setup", "setup", 1, 0, "Setup.aspx", "In", "Admin", 3);
+			s.Sql("cfg", "insert into Modules (ModuleName, CommandName, ModuleEnabled, TagOrder) values ('Draft', 'draft', 1, 5)");
 
 			s.Sql("members", "insert into Members values (1, 'alice', 'pw1', 'User'), (2, 'root', 'pw2', 'Admin'), (3, 'bob', 'pw3', 'Inactive')");
 
@@ -67,7 +69,8 @@ namespace milaVan.Tests
 			Assert.Contains("src=\"out.png\"", page);
 			Assert.DoesNotContain("Help", page);
 			Assert.DoesNotContain("Reports", page);
-			Assert.Contains("key=k3y dir=C:\\milaVan signed out", page);
+			Assert.Contains("key=k3y dir=C:\\milaVan user= login=False adminlogin=False isadmin=False user-right=False admin-right=False", page);
+			Assert.DoesNotContain("Draft", page);
 		}
 
 		[Fact]
@@ -86,7 +89,7 @@ namespace milaVan.Tests
 			browser.Post("Default.aspx?in", browser.Button("ImgBtnSignOut"), "SignOut");
 			Assert.EndsWith("Default.aspx?out", browser.Location);
 			page = browser.Get("Default.aspx?out").Body;
-			Assert.Contains("signed out", page);
+			Assert.Contains("user= login=False", page);
 			Assert.Contains("name=\"Login1$User\"", page);
 		}
 
@@ -106,7 +109,7 @@ namespace milaVan.Tests
 			{
 				SignIn(refused[0], refused[1]);
 				Assert.Contains("Invalid UserID or Password", browser.Body);
-				Assert.Contains("signed out", browser.Get("Default.aspx").Body);
+				Assert.Contains("user= login=False", browser.Get("Default.aspx").Body);
 			}
 
 			servers.Sql("cfg", "insert into ui values ('ErrorPage', 'Error.aspx')");
@@ -129,12 +132,12 @@ namespace milaVan.Tests
 			SignIn("", "pw1");
 			Assert.Equal(200, browser.Status);
 			Assert.DoesNotContain("Invalid UserID", browser.Body);
-			Assert.Contains("signed out", browser.Body);
+			Assert.Contains("user= login=False", browser.Body);
 
 			SignIn("alice1", "pw1");
 			Assert.Equal(200, browser.Status);
 			Assert.Contains("Letters only", browser.Body);
-			Assert.Contains("signed out", browser.Body);
+			Assert.Contains("user= login=False", browser.Body);
 		}
 
 		[Fact]
@@ -157,6 +160,9 @@ namespace milaVan.Tests
 		{
 			string page = browser.Get("Button.aspx").Body;
 			Assert.Matches("value=\"Press me\" title=\"A tip\" style=\"background-color:Navy;.*width:[1-9][0-9]*px", page);
+			string width = ";width:([0-9]+)px";
+			Assert.Matches("name=\"Push2\\$.*font-size:30pt;", page);
+			Assert.True(int.Parse(Regex.Match(page, "Push2\\$.*" + width).Groups[1].Value) > int.Parse(Regex.Match(page, width).Groups[1].Value));
 			browser.Post("Button.aspx", browser.Button("Push1"), "Press me");
 			Assert.Contains("command=pressed", browser.Body);
 		}

@@ -16,16 +16,8 @@
 
 	string State()
 	{
-		string s = "key=" + cfg.EncryptionKey + " dir=" + cfg.AppDir;
-		try
-		{
-			return s + " user=" + Login1.UserId + " login=" + Login1.IsLogin + " adminlogin=" + Login1.IsAdminLogin
-				+ " isadmin=" + Login1.IsAdmin() + " user-right=" + Login1.CheckAccess("User") + " admin-right=" + Login1.CheckAccess("Admin");
-		}
-		catch (NullReferenceException)
-		{
-			return s + " signed out";
-		}
+		return "key=" + cfg.EncryptionKey + " dir=" + cfg.AppDir + " user=" + Login1.UserId + " login=" + Login1.IsLogin + " adminlogin=" + Login1.IsAdminLogin
+			+ " isadmin=" + Login1.IsAdmin() + " user-right=" + Login1.CheckAccess("User") + " admin-right=" + Login1.CheckAccess("Admin");
 	}
 </script>
 <html>

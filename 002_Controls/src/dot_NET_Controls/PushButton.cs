@@ -139,7 +139,7 @@ namespace milaVan.CoreControls
 		public Int32 FontSize
 		{
 			get	{	return _FontSize;}
-			set	{	_FontSize = value;}
+			set	{	_FontSize = value; _Font = new Font(_Font.Name,_FontSize);}
 		}
 
 		[
@@ -159,6 +159,7 @@ namespace milaVan.CoreControls
 			if (img == null) img = new System.Web.UI.WebControls.Button();
 			img.BackColor = bgColor; 
 			img.ForeColor = fgColor;
+			img.Font.Size = FontUnit.Point(_FontSize);
 			// Figure out the appropriate size of the button.
 			Bitmap b = new Bitmap(1,1);
 			Graphics g = Graphics.FromImage(b);

@@ -218,7 +218,7 @@ namespace milaVan.CoreControls
 		{
 			get
 			{
-				return Ctx.Session["UserID"].ToString() + "";
+				return Ctx.Session["UserID"] + "";
 			}
 		}
 
@@ -231,7 +231,7 @@ namespace milaVan.CoreControls
 			get
 			{
 				String s;
-				s = Ctx.Session["Login"].ToString() + "";
+				s = Ctx.Session["Login"] + "";
 				if(s == "true") return true;
 				return false;
 			}
@@ -715,7 +715,7 @@ namespace milaVan.CoreControls
 			String UserAccess;
 			int intUserAcess;
 
-			UserAccess = Ctx.Session["Access"].ToString();
+			UserAccess = Ctx.Session["Access"] + "";
 			intUserAcess = 0;
 			try
 			{
@@ -781,7 +781,7 @@ namespace milaVan.CoreControls
 			m = new Module("");
 
 			foreach(Module n in Modules)
-				if(n.CommandName + "x" != "x" && s == n.CommandName.ToLower())
+				if(n.CommandName + "x" != "x" && s.ToLower() == n.CommandName.ToLower())
 				{
 					m = n;
 					break;
@@ -876,11 +876,15 @@ namespace milaVan.CoreControls
 							break;
 
 						case "FILE":
-							if(ValidateUser(DataSource, T1.Text, T2.Text) == "")
+							string Access3;
+
+							Access3 = "";
+							if(ValidateUser(DataSource, T1.Text, T2.Text, ref Access3) == "")
 							{
 								Ctx.Session["UserID"] = T1.Text;
 								Ctx.Session["Password"] = T2.Text;
 								Ctx.Session["Login"] = "true";
+								Ctx.Session["Access"] = Access3;
 
 								if(IsAdmin()) Ctx.Session["AdminLogin"] = "true";
 							
@@ -1298,6 +1302,7 @@ namespace milaVan.CoreControls
 
 				while(reader2.Read())
 				{
+					Cfg[i] = new Module("");
 					int j;
 					j = 0;
 					for(j = 0; j < reader2.FieldCount; j++)
@@ -1419,6 +1424,7 @@ namespace milaVan.CoreControls
 
 				while(reader2.Read())
 				{
+					Cfg[i] = new Module("");
 					int j;
 					j = 0;
 					for(j = 0; j < reader2.FieldCount; j++)
@@ -1682,6 +1688,10 @@ namespace milaVan.CoreControls
 							
 							case "displaystate":
 								Cfg[i].AppState = reader2.GetString(j);
+								break;
+							
+							case "minimumrights":
+								Cfg[i].MinimumRights = reader2.GetString(j);
 								break;
 
 							default:

@@ -32,10 +32,9 @@ namespace milaVan.CoreControls
 			return ValidateUserDb(new OleDbConnection(DataSource), "?", User, Password, ref MemberId);
 		}
 
-		// FILE databases: "" when the user may sign in, else the reason
-		private string ValidateUser(string DataSource, string User, string Password)
+		// FILE databases: "" when the user may sign in (with the member's Access), else the reason
+		private string ValidateUser(string DataSource, string User, string Password, ref string Access)
 		{
-			String Access;
 			int MemberId;
 
 			MemberId = 0;
