@@ -44,7 +44,7 @@ namespace milaVan.Tests
 			s.Sql("cfg", modules, "Setup", "setup", 1, 0, "Setup.aspx", "In", "Admin", 3);
 			s.Sql("cfg", "insert into Modules (ModuleName, CommandName, ModuleEnabled, TagOrder) values ('Draft', 'draft', 1, 5)");
 
-			s.Sql("members", "insert into Members values (1, 'alice', 'pw1', 'User'), (2, 'root', 'pw2', 'Admin'), (3, 'bob', 'pw3', 'Inactive')");
+			s.Sql("members", "insert into Members values (1, 'alice', 'pw1', 'User'), (2, 'root', 'pw2', 'Admin'), (3, 'bob', 'pw3', 'Inactive'), (4, 'dave', 'pw4', NULL)");
 
 			return s.Serve("tests/site", "<?xml version=\"1.0\"?><configuration><appSettings>"
 				+ "<add key=\"TestDb\" value=\"" + s.Db("") + "\" />"
@@ -105,7 +105,7 @@ namespace milaVan.Tests
 		[Fact]
 		public void WrongPasswordUnknownUserAndInactiveMemberAreRefused()
 		{
-			foreach (string[] refused in new[] { new[] { "alice", "bad" }, new[] { "nobody", "pw1" }, new[] { "bob", "pw3" } })
+			foreach (string[] refused in new[] { new[] { "alice", "bad" }, new[] { "nobody", "pw1" }, new[] { "bob", "pw3" }, new[] { "dave", "pw4" } })
 			{
 				SignIn(refused[0], refused[1]);
 				Assert.Contains("Invalid UserID or Password", browser.Body);

@@ -78,7 +78,7 @@ namespace milaVan.CoreControls
 					if(Stored == Password)
 					{
 						MemberId = reader.GetInt32(0);
-						Access = reader.GetString(2);
+						Access = reader.IsDBNull(2) ? "" : reader.GetString(2);
 					}
 				}
 				reader.Close();
