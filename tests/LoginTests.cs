@@ -159,7 +159,7 @@ namespace milaVan.Tests
 		public void PushButtonRaisesCommandWithItsCommandName()
 		{
 			string page = browser.Get("Button.aspx").Body;
-			Assert.Matches("value=\"Press me\" title=\"A tip\" style=\"background-color:Navy;.*width:[1-9][0-9]*px", page);
+			Assert.Matches("value=\"Press me\" title=\"A tip\" style=\"background-color:Navy;.*;color:Yellow;.*width:[1-9][0-9]*px", page);
 			string width = ";width:([0-9]+)px";
 			Assert.Matches("name=\"Push2\\$.*font-size:30pt;", page);
 			Assert.True(int.Parse(Regex.Match(page, "Push2\\$.*" + width).Groups[1].Value) > int.Parse(Regex.Match(page, width).Groups[1].Value));

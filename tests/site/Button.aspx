@@ -9,7 +9,7 @@
 <html>
 <body>
 	<form runat="server">
-		<mv:PushButton id="Push1" runat="server" Text="Press me" CommandName="pressed" AlternateText="A tip" BackColor="Navy" OnCommand="Pushed" />
+		<mv:PushButton id="Push1" runat="server" Text="Press me" CommandName="pressed" AlternateText="A tip" BackColor="Navy" ForeColor="Yellow" OnCommand="Pushed" />
 		<mv:PushButton id="Push2" runat="server" Text="Press me" FontSize="30" />
 		<asp:Label id="Result" runat="server" />
 	</form>

@@ -17,7 +17,7 @@ namespace milaVan.CoreControls
 		private Int32  _Width=0;
 		private String _Command   = "";
 		private String _AlternateText = "";
-		private System.Web.UI.WebControls.Button img = new System.Web.UI.WebControls.Button();			
+		private System.Web.UI.WebControls.Button button = new System.Web.UI.WebControls.Button();			
 
 		private Color bgColor;
 		private Color fgColor;
@@ -78,7 +78,7 @@ namespace milaVan.CoreControls
 			set
 			{
 				_Width=value;
-				img.Width= Unit.Pixel(_Width);
+				button.Width= Unit.Pixel(_Width);
 			}
 		}
 
@@ -99,7 +99,7 @@ namespace milaVan.CoreControls
 			DefaultValue(""),
 			Browsable(false)
 		]
-		public String Foreolor
+		public String ForeColor
 		{
 			get { return fgColor.Name;}
 			set
@@ -156,39 +156,38 @@ namespace milaVan.CoreControls
 		// Member functions
 		protected override void CreateChildControls()
 		{
-			if (img == null) img = new System.Web.UI.WebControls.Button();
-			img.BackColor = bgColor; 
-			img.ForeColor = fgColor;
-			img.Font.Size = FontUnit.Point(_FontSize);
+			if (button == null) button = new System.Web.UI.WebControls.Button();
+			button.BackColor = bgColor; 
+			button.ForeColor = fgColor;
+			button.Font.Size = FontUnit.Point(_FontSize);
 			// Figure out the appropriate size of the button.
 			Bitmap b = new Bitmap(1,1);
 			Graphics g = Graphics.FromImage(b);
 			SizeF  s  = g.MeasureString(_Text , _Font);
 			int h = (int)s.Width ;
-			int k =(int)s.Height;
 			_Width= Math.Max(_Width,h);
 						
 			g.Dispose();
 			b.Dispose();
 			
 			// Set up the control.
-			img.Width = Unit.Pixel(h);
-			img.Width = Unit.Pixel(_Width);
-			img.CausesValidation = true;
-			img.BorderColor = bgColor;
-			img.BorderWidth = Unit.Pixel(0);
+			button.Width = Unit.Pixel(h);
+			button.Width = Unit.Pixel(_Width);
+			button.CausesValidation = true;
+			button.BorderColor = bgColor;
+			button.BorderWidth = Unit.Pixel(0);
 
-			img.Text = Text;
-			img.CommandName = _Command;
-			img.Enabled = true ;
-			img.ToolTip = AlternateText;
+			button.Text = Text;
+			button.CommandName = _Command;
+			button.Enabled = true ;
+			button.ToolTip = AlternateText;
 
 			// Wire up the events.
-			this.img.Click += new System.EventHandler(this.img_Click);
-			this.img.Command += new System.Web.UI.WebControls.CommandEventHandler(this.img_Command);
+			this.button.Click += new System.EventHandler(this.button_Click);
+			this.button.Command += new System.Web.UI.WebControls.CommandEventHandler(this.button_Command);
 
 			// Publish the button.			
-			this.Controls.Add(img);
+			this.Controls.Add(button);
 		}
 		
 		protected virtual void OnClick(EventArgs  e)
@@ -207,12 +206,12 @@ namespace milaVan.CoreControls
 		}
 
 		// The method that is attached to the event delegate.
-		private void img_Click(object sender,System.EventArgs e)
+		private void button_Click(object sender,System.EventArgs e)
 		{
 		}
 
 		// The method that is attached to the event delegate.
-		private void img_Command(object sender, System.Web.UI.WebControls.CommandEventArgs e)
+		private void button_Command(object sender, System.Web.UI.WebControls.CommandEventArgs e)
 		{
 		}
 	}
