@@ -448,7 +448,7 @@ namespace milaVan.CoreControls
 								pb.Text = Modules[i].ModuleName;
 								pb.AlternateText = Modules[i].AlternateText;
 								
-								cmdBtn = (Control) pb;
+								cmdBtn = pb;
 							}
 							else
 							{
@@ -463,7 +463,7 @@ namespace milaVan.CoreControls
 								lb.Text = Modules[i].ModuleName;
 								lb.ToolTip = Modules[i].AlternateText; 
 
-								cmdBtn = (Control) lb;
+								cmdBtn = lb;
 							}
 						}
 
@@ -472,7 +472,7 @@ namespace milaVan.CoreControls
 
 						row = new TableRow();
 						cell = new TableCell();
-						cell.Controls.Add((Control) Modules[i].ImgButton);
+						cell.Controls.Add(Modules[i].ImgButton);
 
 						row.Cells.Add(cell);
 						table.Rows.Add(row);
@@ -585,12 +585,12 @@ namespace milaVan.CoreControls
 
 
                 String UserAccess;
-				int intUserAcess;
+				int intUserAccess;
 				UserAccess = Ctx.Session["Access"].ToString();
-				intUserAcess = 0;
+				intUserAccess = 0;
 				try
 				{
-					intUserAcess = int.Parse(cc.GetConfigItem(UserAccess));
+					intUserAccess = int.Parse(cc.GetConfigItem(UserAccess));
 				}
 				catch
 				{
@@ -616,7 +616,7 @@ namespace milaVan.CoreControls
 						}
 						catch{}
 
-						if(Modules[i].Enabled && intUserAcess >= intMinAccess )
+						if(Modules[i].Enabled && intUserAccess >= intMinAccess )
 						{
 							Control cb;
 							cb = null;
@@ -683,7 +683,7 @@ namespace milaVan.CoreControls
 
 							row2 = new TableRow();
 							cell2 = new TableCell();
-							cell2.Controls.Add((Control) Modules[i].ImgButton);
+							cell2.Controls.Add(Modules[i].ImgButton);
 
 							row2.Cells.Add(cell2);
 							table.Rows.Add(row2);
@@ -713,17 +713,17 @@ namespace milaVan.CoreControls
 		public bool CheckAccess(string InAccess)
 		{
 			String UserAccess;
-			int intUserAcess;
+			int intUserAccess;
 
 			UserAccess = Ctx.Session["Access"] + "";
-			intUserAcess = 0;
+			intUserAccess = 0;
 			try
 			{
-				intUserAcess = int.Parse(cc.GetConfigItem(UserAccess));
+				intUserAccess = int.Parse(cc.GetConfigItem(UserAccess));
 			}
 			catch
 			{
-				intUserAcess = 0;
+				intUserAccess = 0;
 			}
 
 			int intMinAccess;
@@ -738,7 +738,7 @@ namespace milaVan.CoreControls
 				intMinAccess = 268435455;
 			}
 
-			if(intUserAcess >= intMinAccess ) return true;
+			if(intUserAccess >= intMinAccess ) return true;
 			return false;
 		}
 
@@ -1308,7 +1308,7 @@ namespace milaVan.CoreControls
 					for(j = 0; j < reader2.FieldCount; j++)
 					{
 						string colName;
-						colName = reader2.GetName(j).ToString();
+						colName = reader2.GetName(j);
 						try
 						{
 							
@@ -1430,7 +1430,7 @@ namespace milaVan.CoreControls
 					for(j = 0; j < reader2.FieldCount; j++)
 					{
 						string colName;
-						colName = reader2.GetName(j).ToString();
+						colName = reader2.GetName(j);
 						try
 						{
 							
@@ -1558,9 +1558,6 @@ namespace milaVan.CoreControls
 					}
 					catch(Exception e)
 					{
-						string eType;
-						eType = e.GetType().FullName;
-
 						cn.Close();
 						return e.Message;
 					}
@@ -1585,9 +1582,6 @@ namespace milaVan.CoreControls
 					}
 					catch(Exception e)
 					{
-						string eType;
-						eType = e.GetType().FullName;
-
 						sqlcn.Close();
 						return e.Message;
 					}
