@@ -372,8 +372,8 @@ namespace milaVan.Configuration
 
 			try
 			{
-				foreach(ConfigItems colName in LoginConfig)
-					if (colName.ItemName.ToLower()==ColName.ToLower()) return colName.ItemValue;
+				foreach(ConfigItems Item in LoginConfig)
+					if (Item.ItemName.ToLower()==ColName.ToLower()) return Item.ItemValue;
 			}
 			finally
 			{}
@@ -416,10 +416,9 @@ namespace milaVan.Configuration
 						return "";
 					case "OLEDB":
 						
-						string o=CfgDbString;
-						if (o!="") 
+						if (CfgDbString!="") 
 						{ 
-							n=GetConfigOleDb(o,"Login","",ref LoginConfig);
+							n=GetConfigOleDb(CfgDbString,"Login","",ref LoginConfig);
 							if (n!="") return n;
 							return "";
 						}	
@@ -466,7 +465,7 @@ namespace milaVan.Configuration
 			}
 			
 			//create satisfid array of proper dimensions
-			ConfigItems[] ColumnName=new ConfigItems[Count];
+			ConfigItems[] Items=new ConfigItems[Count];
 
 			int rowId=0;
 			try
@@ -485,13 +484,13 @@ namespace milaVan.Configuration
 						switch(nm)
 						{ 
 							case "ItemName":
-								if (!dbReader2.IsDBNull(i)) ColumnName[rowId].ItemName=dbReader2.GetString(i) +"";
-								else ColumnName[rowId].ItemName="";
+								if (!dbReader2.IsDBNull(i)) Items[rowId].ItemName=dbReader2.GetString(i) +"";
+								else Items[rowId].ItemName="";
 								break;
 
 							case "ItemValue":
-								if (!dbReader2.IsDBNull(i)) ColumnName[rowId].ItemValue=dbReader2.GetString(i) +"";
-								else ColumnName[rowId].ItemValue="";
+								if (!dbReader2.IsDBNull(i)) Items[rowId].ItemValue=dbReader2.GetString(i) +"";
+								else Items[rowId].ItemValue="";
 								break;
 						}
 					}
@@ -508,7 +507,7 @@ namespace milaVan.Configuration
 			Count=rowId;
 			sqlConnect.Close();
 			
-			CfgArray=ColumnName;
+			CfgArray=Items;
 			return "";
 		}
 
@@ -544,7 +543,7 @@ namespace milaVan.Configuration
 			}
 			
 			//create satisfid array of proper dimensions
-			ConfigItems[] ColumnName=new ConfigItems[Count];
+			ConfigItems[] Items=new ConfigItems[Count];
 
 			int rowId=0;
 			try
@@ -565,13 +564,13 @@ namespace milaVan.Configuration
 						{ 
 							case "ItemName":
 							
-								if (!dbReader2.IsDBNull(i)) ColumnName[rowId].ItemName=dbReader2.GetString(i) + "";
-								else ColumnName[rowId].ItemName="";
+								if (!dbReader2.IsDBNull(i)) Items[rowId].ItemName=dbReader2.GetString(i) + "";
+								else Items[rowId].ItemName="";
 								break;
 
 							case "ItemValue":
-								if (!dbReader2.IsDBNull(i)) ColumnName[rowId].ItemValue=dbReader2.GetString(i) +"";
-								else ColumnName[rowId].ItemValue="";
+								if (!dbReader2.IsDBNull(i)) Items[rowId].ItemValue=dbReader2.GetString(i) +"";
+								else Items[rowId].ItemValue="";
 								break;
 
 						}
@@ -589,7 +588,7 @@ namespace milaVan.Configuration
 			Count=rowId;
 			oleDbConnect.Close();
 
-			CfgArray=ColumnName;
+			CfgArray=Items;
 			return "";
 		}
 		#endregion
